@@ -88,7 +88,7 @@ public class ProgramTests : IClassFixture<Services>
         var name = Upload();
         var cancelled = $"{Guid.NewGuid():N}.txt";
         File.WriteAllText(Path.Combine(Services.Home, cancelled), "no");
-        var (_, output) = Run("0\n\n2\n1\n\n9\n", Path.Combine(Services.Home, cancelled), "Escape");
+        var (_, output) = Run("2\n1\n\n9\n", Path.Combine(Services.Home, cancelled), "Escape");
         Assert.DoesNotContain("File Uploaded", output);
         Assert.Contains($"block:{Container}/{name}", output);
         Assert.DoesNotContain(cancelled, output);
