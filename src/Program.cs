@@ -21,14 +21,14 @@ namespace ConsoleApplication1
         /// </summary>
         private static void Menu()
         {
-            string Menu;
+            string selection;
             int Value;
 
             Console.WriteLine("0. Create Container" + Environment.NewLine + "1. List Blobs" + Environment.NewLine + "2. Insert Blob" + Environment.NewLine + "3. Delete Blob" + Environment.NewLine + "9. Exit");
 
-            Menu = Console.ReadLine();
+            selection = Console.ReadLine();
             Value = 0;
-            if (int.TryParse(Menu, out Value))
+            if (int.TryParse(selection, out Value))
             {
                 switch (Value)
                 {
