@@ -27,7 +27,6 @@ namespace ConsoleApplication1
             Console.WriteLine("0. Create Container" + Environment.NewLine + "1. List Blobs" + Environment.NewLine + "2. Insert Blob" + Environment.NewLine + "3. Delete Blob" + Environment.NewLine + "9. Exit");
 
             selection = Console.ReadLine();
-            Value = 0;
             if (int.TryParse(selection, out Value))
             {
                 switch (Value)
