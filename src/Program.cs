@@ -117,10 +117,9 @@ namespace ConsoleApplication1
             CloudBlobClient client = account.CreateCloudBlobClient();
             CloudBlobContainer container = client.GetContainerReference(sContainer);
             FileInfo file = new FileInfo(openFileDialog.FileName);
-            string uploadedName = file.Name;
             // Only the file name is used, without its folder. Uploading a file with the same name
             // again overwrites the existing blob.
-            CloudBlockBlob blobfile = container.GetBlockBlobReference(uploadedName);
+            CloudBlockBlob blobfile = container.GetBlockBlobReference(file.Name);
             using (Stream fileStream = openFileDialog.OpenFile())
             {
                 blobfile.UploadFromStream(fileStream);
